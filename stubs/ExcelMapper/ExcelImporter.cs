@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Reflection;
 using ExcelDataReader;
 
 namespace ExcelMapper
@@ -38,20 +39,20 @@ namespace ExcelMapper
         /// </summary>
         public IEnumerable<T> ReadRows<T>() where T : new()
         {
-            var header = new List<string>();
+            var properties = new List<PropertyInfo>();
             if (reader.Read())
             {
                 for (int i = 0; i < reader.FieldCount; i++)
                 {
-                    header.Add(Convert.ToString(reader.GetValue(i), CultureInfo.InvariantCulture));
+                    properties.Add(typeof(T).GetProperty(Convert.ToString(reader.GetValue(i), CultureInfo.InvariantCulture)));
                 }
             }
             while (reader.Read())
             {
                 var row = new T();
-                for (int i = 0; i < header.Count; i++)
+                for (int i = 0; i < properties.Count; i++)
                 {
-                    var property = typeof(T).GetProperty(header[i]);
+                    var property = properties[i];
                     var cell = Convert.ToString(reader.GetValue(i), CultureInfo.InvariantCulture);
                     if (property != null && cell != "")
                     {

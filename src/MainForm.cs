@@ -351,7 +351,7 @@ namespace csv2xml
             new XElement("version", version),
             new XElement("agency", agency),
             new XElement("email", shopeEmail),
-            new XElement("categories", new XElement("category", new XAttribute("id", "1"), data.FirstOrDefault().Category1))
+            new XElement("categories", new XElement("category", new XAttribute("id", "1"), data.FirstOrDefault()?.Category1))
             );
 
 
@@ -430,8 +430,8 @@ namespace csv2xml
                 // The element layout matches SalesTermsFile; only the source row type differs.
                 offers.Add(new XElement("offer",
                     new XAttribute("id", item.Product_id),
-                    new XElement("url", searchURL + GetBarCodeFromName(item.Name)),
-                    new XElement("price", ClenPrice(item.Price)),
+                    new XElement("url", searchURL + GetBarCodeFromName(CheckValueToNull(item.Name, ""))),
+                    new XElement("price", ClenPrice(CheckValueToNull(item.Price, ""))),
                     new XElement("oldprice", ""),
                     new XElement("enable_auto_discounts", manufacturerWarranty),
                     new XElement("currencyId", currencyId),
@@ -465,7 +465,7 @@ namespace csv2xml
                 new XElement("version", version),
                 new XElement("agency", agency),
                 new XElement("email", shopeEmail),
-                new XElement("categories", new XElement("category", new XAttribute("id", "1"), data.FirstOrDefault().Category1))
+                new XElement("categories", new XElement("category", new XAttribute("id", "1"), data.FirstOrDefault()?.Category1))
                 );
 
 
@@ -479,7 +479,7 @@ namespace csv2xml
                         new XElement("vendorCode", "1"),
                         new XElement("categoryId", "1"),
                         new XElement("picture", CheckValueToNull(item.Image, "")),
-                        new XElement("description", new XCData(CheckValueToNull(item.Description, item.Name))),
+                        new XElement("description", new XCData(CheckValueToNull(item.Description, CheckValueToNull(item.Name, "")))),
                         new XElement("manufacturer_warranty", manufacturerWarranty),
                         new XElement("country_of_origin", countryOrigin),
                         new XElement("barcode", GetBarCodeFromName(CheckValueToNull(item.Name, ""))),

@@ -173,8 +173,9 @@ namespace csv2xml.Tests
         {
             Assert.Equal("Файл sales_terms.xml создан", Convert(Copy("products.xlsx"), "SalesTermsFileRadioButton"));
             var offers = Offers(MainForm.salesTermsFileName);
-            Assert.Equal(new[] { "101", "102" }, offers.Select(o => (string)o.Attribute("id")));
-            Assert.Equal(new[] { "1250,00", "45,50" }, offers.Select(o => (string)o.Element("price")));
+            Assert.Equal(new[] { "101", "102", "103" }, offers.Select(o => (string)o.Attribute("id")));
+            Assert.Equal(new[] { "1250,00", "45,50", "" }, offers.Select(o => (string)o.Element("price")));
+            Assert.Equal(MainForm.searchURL, (string)offers[2].Element("url"));
         }
 
         [Fact]

@@ -125,7 +125,7 @@ namespace csv2xml
                             {
                                  SalesTermsFile(records, path);
                             }
-                            else if (CatalogFileКadioButton.Checked)
+                            else if (CatalogFileRadioButton.Checked)
                             {
                                 CatalogFile(records, path);
                             }
@@ -191,7 +191,7 @@ namespace csv2xml
                                     MessageBox.Show(string.Format(xmlFileExistingMessege, salesTermsFileName), messageBoxTitle, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                                 }
                             }
-                            else if (CatalogFileКadioButton.Checked)
+                            else if (CatalogFileRadioButton.Checked)
                             {
                                 if (CheckXMLFileForExist(catalogFileName))
                                 {

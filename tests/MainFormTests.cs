@@ -136,7 +136,7 @@ namespace csv2xml.Tests
         [Fact]
         public void CsvToCatalog()
         {
-            Assert.Equal("Файл catalog.xml создан", Convert(Copy("products.csv"), "CatalogFileКadioButton"));
+            Assert.Equal("Файл catalog.xml создан", Convert(Copy("products.csv"), "CatalogFileRadioButton"));
             var shop = XDocument.Load(Path.Combine(dir, MainForm.catalogFileName)).Root.Element("shop");
             Assert.Equal("Канцтовары", (string)shop.Element("categories").Element("category"));
             var offer = shop.Descendants("offer").First();
@@ -181,7 +181,7 @@ namespace csv2xml.Tests
         [Fact]
         public void XlsToCatalog()
         {
-            Assert.Equal("Файл catalog.xml создан", Convert(Copy("products.xls"), "CatalogFileКadioButton"));
+            Assert.Equal("Файл catalog.xml создан", Convert(Copy("products.xls"), "CatalogFileRadioButton"));
             var offer = Offers(MainForm.catalogFileName)[1];
             Assert.Equal("Тетрадь 4609876543210", (string)offer.Element("description"));
             Assert.Equal("", (string)offer.Element("picture"));
@@ -193,7 +193,7 @@ namespace csv2xml.Tests
             var xlsx = Copy("products.xlsx");
             var catalog = Path.Combine(dir, MainForm.catalogFileName);
             File.WriteAllText(catalog, "old");
-            Assert.Equal(string.Format(MainForm.xmlFileExistingMessege, MainForm.catalogFileName), Convert(xlsx, "CatalogFileКadioButton"));
+            Assert.Equal(string.Format(MainForm.xmlFileExistingMessege, MainForm.catalogFileName), Convert(xlsx, "CatalogFileRadioButton"));
             Assert.Equal("old", File.ReadAllText(catalog));
         }
 

@@ -365,7 +365,7 @@ namespace csv2xml
                     new XAttribute("id", item.Product_id),
                     new XElement("name", item.Name),
                     new XElement("vendor", vendor),
-                    new XElement("vendorCode", "1"),
+                    new XElement("vendorCode", vendorCode),
                     new XElement("categoryId", "1"),
                     new XElement("picture", item.Image),
                     new XElement("description", new XCData(item.Description)),
@@ -375,9 +375,9 @@ namespace csv2xml
                     new XElement("param", ""),
                     new XElement("weight", weight),
                     new XElement("dimensions", dimensions),
-                    new XElement("service-life-days", "P2Y"),
+                    new XElement("service-life-days", serviceLifeDays),
                     new XElement("comment-life-days", offerCommentLifeDays),
-                    new XElement("warranty-days", "P2Y"),
+                    new XElement("warranty-days", warrantyDays),
                     new XElement("comment-warranty", offerCommentWarranty)
                     ));
             }
@@ -476,7 +476,7 @@ namespace csv2xml
                         new XAttribute("id", item.Product_id),
                         new XElement("name", CheckValueToNull(item.Name, "")),
                         new XElement("vendor", vendor),
-                        new XElement("vendorCode", "1"),
+                        new XElement("vendorCode", vendorCode),
                         new XElement("categoryId", "1"),
                         new XElement("picture", CheckValueToNull(item.Image, "")),
                         new XElement("description", new XCData(CheckValueToNull(item.Description, CheckValueToNull(item.Name, "")))),
@@ -486,9 +486,9 @@ namespace csv2xml
                         new XElement("param", ""),
                         new XElement("weight", weight),
                         new XElement("dimensions", dimensions),
-                        new XElement("service-life-days", "P2Y"),
+                        new XElement("service-life-days", serviceLifeDays),
                         new XElement("comment-life-days", offerCommentLifeDays),
-                        new XElement("warranty-days", "P2Y"),
+                        new XElement("warranty-days", warrantyDays),
                         new XElement("comment-warranty", offerCommentWarranty)
                         ));
                 }

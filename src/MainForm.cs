@@ -334,7 +334,7 @@ namespace csv2xml
 
             // The file name is fixed, so each run replaces any earlier sales_terms.xml in the
             // folder of the source file.
-            FileXml.Save(xmlFilePath + "\\sales_terms.xml");
+            FileXml.Save(xmlFilePath + "\\" + salesTermsFileName);
 
             MessageBox.Show("Файл sales_terms.xml создан", messageBoxTitle);
         }
@@ -385,7 +385,7 @@ namespace csv2xml
             FileXml.Add(shop);
 
             // The file name is fixed, so each run replaces any earlier catalog.xml in the folder.
-            FileXml.Save(xmlFilePath + "\\catalog.xml");
+            FileXml.Save(xmlFilePath + "\\" + catalogFileName);
 
 
             MessageBox.Show("Файл catalog.xml создан", messageBoxTitle);
@@ -447,7 +447,7 @@ namespace csv2xml
             shop.Add(offers);
             FileXml.Add(shop);
 
-            FileXml.Save(xmlFilePath + "\\sales_terms.xml");
+            FileXml.Save(xmlFilePath + "\\" + salesTermsFileName);
 
             MessageBox.Show("Файл sales_terms.xml создан", messageBoxTitle);
         }
@@ -495,7 +495,7 @@ namespace csv2xml
                 shop.Add(offers);
                 FileXml.Add(shop);
 
-                FileXml.Save(xmlFilePath + "\\catalog.xml");
+                FileXml.Save(xmlFilePath + "\\" + catalogFileName);
 
 
                 MessageBox.Show("Файл catalog.xml создан", messageBoxTitle);
